@@ -29,6 +29,9 @@ public sealed class OffsetResult
     { Ready = ready; Known = known; Offset = offset; PersonalChange = personalChange; }
 }
 
+/// <summary>Returned by the upgrade-share add-on's reader and handed on unchanged.</summary>
+public sealed class UpgradeHistorySnapshot { }
+
 public static class CoreServices
 {
     static readonly Dictionary<string, Provider> offsets = new();

@@ -14,6 +14,30 @@ using Object = UnityEngine.Object;
 
 namespace Welvavia.REPO.Core;
 
+/// <summary>
+/// Role and map hold stable German keys; Description translates them when read.
+/// </summary>
+public sealed class SessionInfo
+{
+    public string Role { get; }
+    public string Level { get; }
+    public string Map { get; }
+    public string HostVersion { get; }
+    public bool IsHost { get; }
+    public bool LevelGenerated { get; }
+    internal int NativeScene { get; }
+    internal SessionInfo(string role, string level, string map, string hostVersion, bool host, bool generated, int nativeScene)
+    { Role = role; Level = level; Map = map; HostVersion = hostVersion; IsHost = host; LevelGenerated = generated; NativeScene = nativeScene; }
+    public string Description => string.Join(" · ", new[] { CoreText.DisplayRole(Role),
+        Role != "Mitspieler" ? null : HostVersion.Length > 0 ? CoreText.Format("role.hostcore", HostVersion) : CoreText.Get("role.unconfirmed"),
+        Map == "Keine Map geladen" ? CoreText.Get("role.nomap") : Map }.Where(part => part != null));
+}
+
+internal static class SceneAdapter
+{
+    internal static int Read(out string name) { var scene = SceneManager.GetActiveScene(); name = scene.name; return scene.handle; }
+}
+
 internal static class CoreSession
 {
     /// <summary>

@@ -7,6 +7,8 @@ using UnityEngine.UI;
 
 namespace Welvavia.REPO.Core;
 
+internal enum CoreLanguage { Automatic, Deutsch, English }
+
 internal static class CoreText
 {
     internal static event Action Changed;

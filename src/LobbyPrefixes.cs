@@ -51,6 +51,25 @@ internal sealed class LobbyPeerBadge : IDisposable
     }
     public void Dispose() { if (text) UnityEngine.Object.Destroy(text.gameObject); }
 }
+internal static class PrefixText
+{
+    /// <summary>
+    /// Drops control characters and angle brackets, keeps at most 80 characters (the prefix field's
+    /// limit) and trims.
+    /// </summary>
+    internal static string Clean(string text) => new string((text ?? "").Where(c => !char.IsControl(c) && c != '<' && c != '>').Take(80).ToArray()).Trim();
+    /// <summary>
+    /// Removes "[NM]", every owned tag and every addition, then, when active, puts "[NM]" and the
+    /// additions in front, so building a built name again gives it unchanged.
+    /// </summary>
+    internal static string Build(string input, HashSet<string> owned, bool active, string[] additions)
+    {
+        var name = input;
+        foreach (var tag in owned.Append("[NM]").Concat(additions)) name = name.Replace(tag, "");
+        var parts = name.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+        return string.Join(" ", active ? new[] { "[NM]" }.Concat(additions).Distinct().Concat(parts) : parts);
+    }
+}
 internal sealed class LobbyPrefixes : IDisposable
 {
     private readonly CorePlugin plugin;

@@ -143,6 +143,7 @@ namespace Welvavia.REPO.Core
   /// </summary>
   public static bool Same(object a,object b){if(ReferenceEquals(a,b))return true;if(a is object[] x && b is object[] y){if(x.Length!=y.Length)return false;for(int i=0;i<x.Length;i++)if(!Same(x[i],y[i]))return false;return true;}return Equals(a,b);}
  }
+ public enum CombatEventKind{EnemyDeath,PlayerDeath,Joined,Left,Bounty}
  public sealed class CombatEvent
  {
   public CombatEventKind Kind{get;} public string Id{get;} public string Name{get;}

@@ -10,6 +10,43 @@ using UnityEngine;
 namespace Welvavia.REPO.Core;
 
 internal sealed class PeerMod { internal string Id=""; internal string Name=""; internal string Version=""; }
+/// <summary>
+/// The value of "nm.core.presence.v1": a line per mod, id, name and version separated by tabs.
+/// </summary>
+internal static class PeerProtocol
+{
+    internal static string Encode(PeerMod[] mods) => string.Join("\n", mods.Select(m => m.Id + "\t" + m.Name + "\t" + m.Version));
+    /// <summary>
+    /// Null for an empty value or any line without exactly three fields and an id.
+    /// </summary>
+    internal static PeerMod[]? Decode(string? value)
+    {
+        if (string.IsNullOrEmpty(value)) return null;
+        var lines = value!.Split('\n').Select(line => line.Split('\t')).ToArray();
+        if (lines.Any(f => f.Length != 3 || string.IsNullOrWhiteSpace(f[0]))) return null;
+        return lines.Take(65).Select(f => new PeerMod { Id = AddonDefinition.Clean(f[0], 120), Name = AddonDefinition.Clean(f[1], 60), Version = AddonDefinition.Clean(f[2], 30) }).ToArray();
+    }
+    /// <summary>
+    /// A known latest version (the updater's catalog) wins over the local one.
+    /// </summary>
+    internal static bool Current(string version, string local, string? latest) => version == (latest ?? local);
+}
+/// <summary>
+/// One request per join, due 120 s later and only while the actor's data is still missing.
+/// </summary>
+internal sealed class PeerRetry
+{
+    private readonly Dictionary<int,float> due=[];
+    internal void Join(int actor,float now)=>due[actor]=now+120f;
+    internal void Leave(int actor)=>due.Remove(actor);
+    internal void Clear()=>due.Clear();
+    internal int[] Due(float now,Func<int,bool> known)
+    {
+        var ready=due.Where(p=>p.Value<=now).Select(p=>p.Key).ToArray();
+        foreach(var actor in ready)due.Remove(actor);
+        return ready.Where(a=>!known(a)).ToArray();
+    }
+}
 internal sealed class PeerPresence : IInRoomCallbacks, IOnEventCallback, IDisposable
 {
     /// <summary>
