@@ -56,7 +56,6 @@ namespace BepInEx.Logging
         public ManualLogSource(string sourceName) => SourceName = sourceName;
         void Log(string level, object data) { var line = $"[{level,-7}:{SourceName}] {data}"; Lines.Add(line); Console.WriteLine(line); }
         public void LogInfo(object data) => Log("Info", data);
-        public void LogWarning(object data) => Log("Warning", data);
         public void LogError(object data) => Log("Error", data);
     }
 }
@@ -82,7 +81,6 @@ namespace BepInEx.Configuration
         public string Description { get; } public AcceptableValueBase AcceptableValues { get; }
         public ConfigDescription(string description, AcceptableValueBase acceptableValues = null) { Description = description; AcceptableValues = acceptableValues; }
     }
-    public sealed class SettingChangedEventArgs : EventArgs { public ConfigEntryBase ChangedSetting { get; } public SettingChangedEventArgs(ConfigEntryBase setting) => ChangedSetting = setting; }
     public abstract class ConfigEntryBase
     {
         public ConfigFile ConfigFile { get; } public ConfigDefinition Definition { get; } public ConfigDescription Description { get; }
@@ -115,7 +113,7 @@ namespace BepInEx.Configuration
                 if (Equals(this.value, next)) return;
                 this.value = next;
                 SettingChanged?.Invoke(this, EventArgs.Empty);
-                ConfigFile.Changed(this);
+                ConfigFile.Changed();
             }
         }
         public override object BoxedValue { get => Value; set => Value = (T)value; }
@@ -127,7 +125,6 @@ namespace BepInEx.Configuration
         readonly Dictionary<ConfigDefinition, string> orphans = new Dictionary<ConfigDefinition, string>();
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
-        public event EventHandler<SettingChangedEventArgs> SettingChanged;
         public ConfigFile(string configPath, bool saveOnInit)
         {
             ConfigFilePath = Path.GetFullPath(configPath);
@@ -159,11 +156,7 @@ namespace BepInEx.Configuration
             if (SaveOnConfigSet) Save();
             return entry;
         }
-        internal void Changed(ConfigEntryBase entry)
-        {
-            SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry));
-            if (SaveOnConfigSet) Save();
-        }
+        internal void Changed() { if (SaveOnConfigSet) Save(); }
         public void Save()
         {
             var lines = new List<string>();

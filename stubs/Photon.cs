@@ -92,8 +92,8 @@ namespace Photon.Pun
     public class PhotonView : MonoBehaviour { public int ViewID; public Player Owner; }
     public struct PhotonMessageInfo
     {
-        public Player Sender { get; } public int SentServerTimestamp { get; } public PhotonView photonView { get; }
-        public PhotonMessageInfo(Player player, int timestamp, PhotonView view) { Sender = player; SentServerTimestamp = timestamp; photonView = view; }
+        public Player Sender { get; } public int SentServerTimestamp { get; }
+        public PhotonMessageInfo(Player player, int timestamp) { Sender = player; SentServerTimestamp = timestamp; }
     }
 }
 namespace Stubs

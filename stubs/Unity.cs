@@ -12,7 +12,7 @@ namespace UnityEngine
     public enum KeyCode { None, Escape, F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12 }
     public enum CursorLockMode { None, Locked, Confined }
     public enum HideFlags { None, HideAndDontSave = 61 }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum FontStyle { Normal, Bold }
     public enum TextAnchor { UpperLeft, MiddleLeft = 3 }
 
     /// <summary>Unity's null rules: a destroyed object compares equal to null and is false.</summary>
@@ -108,7 +108,6 @@ namespace UnityEngine
         readonly Color[] pixels; readonly int width;
         public Texture2D(int width, int height) { this.width = width; pixels = new Color[width * height]; }
         public void SetPixel(int x, int y, Color color) => pixels[y * width + x] = color;
-        public Color GetPixel(int x, int y) => pixels[y * width + x];
         public void Apply() { }
     }
     public struct Color

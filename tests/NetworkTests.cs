@@ -126,9 +126,11 @@ public class NetworkTests : PluginTest
         Cloud.Receive(5, 194, Reward("Main:9:l1", token));
         Cloud.Receive(5, 194, Reward("Main:9:l1", token));
         Cloud.Receive(5, 194, Reward("Main:9:l2", new string('b', 32)));
+        Spawn<GameManager>().gameMode = 1; health.OnSpawn();
+        health.DeathImpulseRPC(new PhotonMessageInfo(PhotonNetwork.MasterClient, 56789));
 
         Assert.Equal(new[] { "EnemyDeath Main:7:l1 Ghost 0", "EnemyDeath Main:7:l2 Ghost 0", $"PlayerDeath player:{avatar.GetInstanceID()} Bob 0",
-            "Joined actor:2 Peer 0", "Joined actor:3 Bare 0", "Bounty Main:7:l1 Ghost 50", "Left actor:3 Bare 0", "Bounty Main:9:l1 Ghost 70" },
+            "Joined actor:2 Peer 0", "Joined actor:3 Bare 0", "Bounty Main:7:l1 Ghost 50", "Left actor:3 Bare 0", "Bounty Main:9:l1 Ghost 70", "EnemyDeath Main:7:t56789 Ghost 0" },
             events.Select(e => $"{e.Kind} {e.Id} {e.Name} {e.Reward}"));
     }
 }
