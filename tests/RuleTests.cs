@@ -12,6 +12,8 @@ public class RuleTests
         Assert.Equal("[NM] [GER] My Lobby", PrefixText.Build("My Lobby", new HashSet<string>(), true, new[] { "[GER]" }));
         Assert.Equal("[EU] My Lobby", PrefixText.Build("[EU] [NM] [GER] My Lobby", new HashSet<string> { "[NM]", "[GER]" }, false, new string[0]));
         Assert.Equal("[NM] [GER] My Lobby", PrefixText.Build("[NM] [GER] My Lobby", new HashSet<string> { "[NM]", "[GER]" }, true, new[] { "[GER]" }));
+        Assert.Equal("[NM] EU EUROPE Night", PrefixText.Build("EUROPE Night", new HashSet<string> { "EU" }, true, new[] { "EU" }));
+        Assert.Equal("EUROPE Night", PrefixText.Build("[NM] EU EUROPE Night", new HashSet<string> { "EU" }, false, new string[0]));
         Assert.Equal("[b]", PrefixText.Clean(" <[b]>\n "));
         Assert.Equal(80, PrefixText.Clean(new string('x', 100)).Length);
         Assert.Equal("", PrefixText.Clean(null));
