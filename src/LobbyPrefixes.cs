@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using ExitGames.Client.Photon;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
@@ -59,13 +60,13 @@ internal static class PrefixText
     /// </summary>
     internal static string Clean(string text) => new string((text ?? "").Where(c => !char.IsControl(c) && c != '<' && c != '>').Take(80).ToArray()).Trim();
     /// <summary>
-    /// Removes "[NM]", every owned tag and every addition where it stands whole, then, when active, puts "[NM]" and the
-    /// additions in front, so building a built name again gives it unchanged.
+    /// Removes "[NM]", every owned tag and every addition where it stands whole, then, when active,
+    /// puts "[NM]" and the additions in front, so building a built name again gives it unchanged.
     /// </summary>
     internal static string Build(string input, HashSet<string> owned, bool active, string[] additions)
     {
         var name = input;
-        foreach (var tag in owned.Append("[NM]").Concat(additions)) name = System.Text.RegularExpressions.Regex.Replace(name, "(?<=^| )" + System.Text.RegularExpressions.Regex.Escape(tag) + "(?= |$)", "");
+        foreach (var tag in owned.Append("[NM]").Concat(additions)) name = Regex.Replace(name, "(?<=^| )" + Regex.Escape(tag) + "(?= |$)", "");
         var parts = name.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
         return string.Join(" ", active ? new[] { "[NM]" }.Concat(additions).Distinct().Concat(parts) : parts);
     }
