@@ -156,7 +156,7 @@ internal sealed class PeerPresence : IInRoomCallbacks, IOnEventCallback, IDispos
         var value = PeerProtocol.Encode(Local());
         sent = PhotonNetwork.LocalPlayer.SetCustomProperties(new Hashtable { ["nm.core.presence.v1"] = value });
         // Counted as value.Length * 2 + 40, e.g. a 100-character value records 240.
-        sent = true; Read(PhotonNetwork.LocalPlayer); CoreTraffic.Record("Core-Anmeldung", value.Length * 2 + 40);
+        Read(PhotonNetwork.LocalPlayer); CoreTraffic.Record("Core-Anmeldung", value.Length * 2 + 40);
     }
     private void Read(Player player)
     {
