@@ -58,7 +58,7 @@ internal static class PrefixText
     /// Drops control characters and angle brackets, keeps at most 80 characters (the prefix field's
     /// limit) and trims.
     /// </summary>
-    internal static string Clean(string text) => new string((text ?? "").Where(c => !char.IsControl(c) && c != '<' && c != '>').Take(80).ToArray()).Trim();
+    internal static string Clean(string text) => AddonDefinition.Clean(new string((text ?? "").Where(c => c != '<' && c != '>').ToArray()), 80).Trim();
     /// <summary>
     /// Removes "[NM]", every owned tag and every addition where it stands whole, then, when active,
     /// puts "[NM]" and the additions in front, so building a built name again gives it unchanged.
