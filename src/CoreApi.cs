@@ -52,7 +52,7 @@ namespace Welvavia.REPO.Core
         public static AddonHandle Register(AddonDefinition definition)
         {
             Runtime.AssertMainThread();
-            if (definition == null) throw new ArgumentNullException("definition");
+            if (definition == null) throw new ArgumentNullException(nameof(definition));
             Assembly caller = Assembly.GetCallingAssembly();
             try
             {

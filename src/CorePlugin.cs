@@ -14,7 +14,7 @@ namespace Welvavia.REPO.Core;
 /// Only one plugin may hold the statwatch GUID's role, so the two are declared incompatible; its
 /// old config keys are taken over in Awake.
 /// </summary>
-[BepInPlugin("welvavia.repo.core", "NM_Core_REPO", "2.10.1")]
+[BepInPlugin(CoreApi.PluginGuid, "NM_Core_REPO", CoreApi.Version)]
 [BepInProcess("REPO.exe")]
 [BepInIncompatibility("zenvito.repo.statwatch")]
 public sealed class CorePlugin : BaseUnityPlugin

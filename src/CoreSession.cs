@@ -72,7 +72,7 @@ internal static class CoreSession
         bool host = !menu && (!multiplayer || (PhotonNetwork.InRoom && PhotonNetwork.IsMasterClient));
         // Empty outside a room, or when the host's core version is unknown.
         string hostVersion = multiplayer && PhotonNetwork.InRoom && PhotonNetwork.MasterClient != null
-            ? CorePlugin.Instance?.Peers.VersionOf(PhotonNetwork.MasterClient.ActorNumber, "welvavia.repo.core") ?? ""
+            ? CorePlugin.Instance?.Peers.VersionOf(PhotonNetwork.MasterClient.ActorNumber, CoreApi.PluginGuid) ?? ""
             : "";
         // These German strings are stable keys. DisplayRole and DrawOverlay compare against them,
         // so translate only through DisplayRole.

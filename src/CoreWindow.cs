@@ -106,7 +106,7 @@ internal sealed class CoreWindow : IDisposable
         }
         }
         finally { GUILayout.EndArea(); }
-        GUI.Label(new Rect(22, 811, 1076, 23), "NM_Core_REPO 2.10.1  ·  " + plugin.Catalog.Entries.Length + " Add-ons  ·  " + plugin.ToggleKey + CoreText.Get("window.footer"), ui.Small);
+        GUI.Label(new Rect(22, 811, 1076, 23), "NM_Core_REPO " + CoreApi.Version + "  ·  " + plugin.Catalog.Entries.Length + " Add-ons  ·  " + plugin.ToggleKey + CoreText.Get("window.footer"), ui.Small);
     }
 
     private void DrawHome()

@@ -121,9 +121,9 @@ internal sealed class PeerPresence : IInRoomCallbacks, IOnEventCallback, IDispos
             if (!visible) continue;
             // The local player's list comes from Local, not from the peers table.
             var mods = owner!.IsLocal ? Local() : peers.TryGetValue(owner.ActorNumber, out var foreign) ? foreign : null;
-            var core = mods?.FirstOrDefault(m => m.Id=="welvavia.repo.core");
+            var core = mods?.FirstOrDefault(m => m.Id==CoreApi.PluginGuid);
             // Local always puts the core entry first, so First() is the local core version.
-            var current = core != null && PeerProtocol.Current(core.Version, Local().First().Version, Latest("welvavia.repo.core"));
+            var current = core != null && PeerProtocol.Current(core.Version, Local().First().Version, Latest(CoreApi.PluginGuid));
             // "NM: —" marks a player with no decoded presence.
             item.Value.SetLabel(core == null ? "NM: —" : (current ? "✓ " : "")+"Core "+core.Version,
                 current ? new Color(.5f,.9f,.75f) : new Color(.8f,.8f,.8f));
@@ -134,7 +134,7 @@ internal sealed class PeerPresence : IInRoomCallbacks, IOnEventCallback, IDispos
         // Rebuilt only when the catalog revision changes.
         if(localRevision==plugin.Catalog.Revision)return local;
         localRevision=plugin.Catalog.Revision;
-        return local=new PeerMod[]{new(){Id="welvavia.repo.core",Name="NM Core",Version="2.10.1"}}
+        return local=new PeerMod[]{new(){Id=CoreApi.PluginGuid,Name="NM Core",Version=CoreApi.Version}}
             .Concat(plugin.Catalog.Entries.Select(e=>new PeerMod{Id=e.Definition.Id,Name=e.Definition.Name,Version=e.Definition.Version})).Take(65).ToArray();
     }
     internal string? VersionOf(int actor,string id)
