@@ -106,7 +106,7 @@ internal sealed class PeerPresence : IInRoomCallbacks, IOnEventCallback, IDispos
         // receive them.
         if (PhotonNetwork.InRoom)
             foreach (var actor in retry.Due(Time.unscaledTime, a => peers.ContainsKey(a)))
-                if (PhotonNetwork.RaiseEvent(RetryCode, RetryData, new() { TargetActors = new[] { actor }, CachingOption = EventCaching.DoNotCache },
+                if (PhotonNetwork.RaiseEvent(RetryCode, PresenceKey, new() { TargetActors = new[] { actor }, CachingOption = EventCaching.DoNotCache },
                     SendOptions.SendReliable))
                     CoreTraffic.Record("Core-Nachfrage", 40);
         // Iterates over a copy so that dead badges can be removed inside the loop.
@@ -146,15 +146,15 @@ internal sealed class PeerPresence : IInRoomCallbacks, IOnEventCallback, IDispos
     private string? Latest(string id)
     {
         var updater=plugin.Catalog.Find("welvavia.repo.updater");
-        if(updater==null || !updater.Providers.TryGetValue("nm.updater.latest.v1",out var q))return null;
+        if(updater==null || !updater.Providers.TryGetValue("nm.updater.latest.v1",out var provider))return null;
         // Provider failures are treated as an unknown latest version.
-        try{return q(id);}catch{return null;}
+        try{return provider(id);}catch{return null;}
     }
     private void Publish()
     {
         if (!PhotonNetwork.InRoom) return;
         var value = PeerProtocol.Encode(Local());
-        sent = PhotonNetwork.LocalPlayer.SetCustomProperties(new Hashtable { ["nm.core.presence.v1"] = value });
+        sent = PhotonNetwork.LocalPlayer.SetCustomProperties(new Hashtable { [PresenceKey] = value });
         // Counted as value.Length * 2 + 40, e.g. a 100-character value records 240.
         Read(PhotonNetwork.LocalPlayer); CoreTraffic.Record("Core-Anmeldung", value.Length * 2 + 40);
     }
@@ -162,7 +162,7 @@ internal sealed class PeerPresence : IInRoomCallbacks, IOnEventCallback, IDispos
     {
         // A missing or undecodable property removes the player's entry, so they show as having no
         // core.
-        var mods = PeerProtocol.Decode(player.CustomProperties["nm.core.presence.v1"] as string);
+        var mods = PeerProtocol.Decode(player.CustomProperties[PresenceKey] as string);
         if (mods == null) { peers.Remove(player.ActorNumber); return; }
         peers[player.ActorNumber] = mods;
     }
@@ -203,16 +203,16 @@ internal sealed class PeerPresence : IInRoomCallbacks, IOnEventCallback, IDispos
 
     public void OnPlayerEnteredRoom(Player p) { Read(p); if (!p.IsLocal) retry.Join(p.ActorNumber, Time.unscaledTime); }
     public void OnPlayerLeftRoom(Player p) { peers.Remove(p.ActorNumber); retry.Leave(p.ActorNumber); replied.Remove(p.ActorNumber); }
-    public void OnPlayerPropertiesUpdate(Player p, Hashtable changed) { if (changed.ContainsKey("nm.core.presence.v1")) Read(p); }
+    public void OnPlayerPropertiesUpdate(Player p, Hashtable changed) { if (changed.ContainsKey(PresenceKey)) Read(p); }
     public void OnRoomPropertiesUpdate(Hashtable changed) { }
     public void OnMasterClientSwitched(Player p) { }
 
-    private const string RetryData="nm.core.presence.v1";
+    private const string PresenceKey="nm.core.presence.v1";
     public void OnEvent(EventData e)
     {
         // Ignores requests from itself, from non-members, from a previous room, and repeat
         // requests from the same sender.
-        if(fault.Length>0 || e.Code!=RetryCode || !RetryData.Equals(e.CustomData) || !PhotonNetwork.InRoom || room!=PhotonNetwork.CurrentRoom ||
+        if(fault.Length>0 || e.Code!=RetryCode || !PresenceKey.Equals(e.CustomData) || !PhotonNetwork.InRoom || room!=PhotonNetwork.CurrentRoom ||
             e.Sender==PhotonNetwork.LocalPlayer.ActorNumber || !PhotonNetwork.CurrentRoom.Players.ContainsKey(e.Sender) || !replied.Add(e.Sender)) return;
         Publish();
     }
@@ -224,7 +224,7 @@ internal sealed class PeerPresence : IInRoomCallbacks, IOnEventCallback, IDispos
         foreach(var badge in badges.Values)badge.Dispose();badges.Clear();
         // Setting the key to null removes the presence property, so other players stop seeing this
         // client's list.
-        if(PhotonNetwork.InRoom)PhotonNetwork.LocalPlayer.SetCustomProperties(new Hashtable{["nm.core.presence.v1"]=null});
+        if(PhotonNetwork.InRoom)PhotonNetwork.LocalPlayer.SetCustomProperties(new Hashtable{[PresenceKey]=null});
         if(current==this)current=null;
     }
 }
