@@ -177,7 +177,7 @@ namespace Welvavia.REPO.Core
                 object dead = Read(__instance, "dead");
                 // True only if the enemy was not dead yet and, in multiplayer, the RPC came from
                 // the master client. A missing "dead" field counts as not dead.
-                __state = (!(dead is bool) || !(bool)dead) && (!GameManager.Multiplayer() || (_info.Sender != null && _info.Sender.IsMasterClient));
+                __state = (!(dead is bool isDead) || !isDead) && (!GameManager.Multiplayer() || (_info.Sender != null && _info.Sender.IsMasterClient));
                 // The sender's server timestamp gives every client the same id for this death.
                 if (__state && Current != null && GameManager.Multiplayer()) Current.deathStamps[__instance.GetInstanceID()] = _info.SentServerTimestamp;
             }
@@ -199,7 +199,7 @@ namespace Welvavia.REPO.Core
                 // with stamp 56789 it gives "Arena:1001:t56789". A view id of 0 falls back to the
                 // instance id.
                 string cycle = deathStamps.TryGetValue(health.GetInstanceID(), out int server) ? "t" + server : "l" + life;
-                string id = CoreApi.Context.SceneName + ":" + ((view && view.ViewID != 0 ? view.ViewID : health.GetInstanceID())) + ":" + cycle;
+                string id = CoreApi.Context.SceneName + ":" + (view && view.ViewID != 0 ? view.ViewID : health.GetInstanceID()) + ":" + cycle;
                 // Name falls back from enemyName to the object name, then to "Unbekannt".
                 CombatEvents.Emit(new CombatEvent(CombatEventKind.EnemyDeath, id, CombatText.Clean(parent.enemyName, CombatText.Clean(parent.name)), parent, health));
             }
@@ -209,11 +209,11 @@ namespace Welvavia.REPO.Core
                 object dead = Read(__instance, "deadSet");
                 // Records whether the player was already dead, so the postfix fires only on the
                 // change to dead.
-                __state = dead is bool && (bool)dead;
+                __state = dead is bool isDead && isDead;
             }
             private static void PlayerDied(PlayerAvatar __instance, bool __state)
             {
-                if (__state || !(Read(__instance, "deadSet") is bool) || !(bool)Read(__instance, "deadSet")) return;
+                if (__state || !(Read(__instance, "deadSet") is bool dead) || !dead) return;
                 CombatEvents.Emit(new CombatEvent(CombatEventKind.PlayerDeath, "player:" + __instance.GetInstanceID(), SemiFunc.PlayerGetName(__instance)));
             }
 
@@ -247,9 +247,9 @@ namespace Welvavia.REPO.Core
                     object current = Read(health, "healthCurrent");
                     // An enemy that is not dead and has health again begins a new life, so a later
                     // death gets a new id.
-                    if (!(dead is bool) || !(bool)dead)
+                    if (!(dead is bool isDead) || !isDead)
                     {
-                        if (current is int && ((int)current) > 0) cycles.Alive(health.GetInstanceID());
+                        if (current is int points && points > 0) cycles.Alive(health.GetInstanceID());
                     }
                 }
                 // Drops entries whose health object has been destroyed.

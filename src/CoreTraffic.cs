@@ -16,11 +16,9 @@ public static class CoreTraffic
     /// </summary>
     public static void Record(string channel, int encodedPayloadBytes = 0)
     {
-        long amount;
-        counts.TryGetValue(channel, out amount);
+        counts.TryGetValue(channel, out long amount);
         counts[channel] = amount + 1;
-        long payload;
-        bytes.TryGetValue(channel, out payload);
+        bytes.TryGetValue(channel, out long payload);
         bytes[channel] = payload + encodedPayloadBytes;
     }
 
