@@ -1,4 +1,3 @@
-using BepInEx;
 using HarmonyLib;
 using System;
 using System.Collections.Generic;

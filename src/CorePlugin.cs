@@ -1,12 +1,9 @@
 using BepInEx;
 using BepInEx.Configuration;
-using BepInEx.Logging;
-using HarmonyLib;
 using System;
 using System.Collections.Generic;
 using System.Threading;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace Welvavia.REPO.Core;
 

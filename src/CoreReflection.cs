@@ -1,10 +1,7 @@
-using BepInEx;
-using BepInEx.Configuration;
 using HarmonyLib;
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using Object = UnityEngine.Object;
 
 namespace Welvavia.REPO.Core;
 

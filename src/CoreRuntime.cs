@@ -1,16 +1,6 @@
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using HarmonyLib;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.IO;
-using System.Reflection.Emit;
-using Object = UnityEngine.Object;
-using Photon.Pun;
-using UnityEngine;
-using UnityEngine.UI;
 
 namespace Welvavia.REPO.Core;
 

@@ -1,11 +1,6 @@
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using Welvavia.REPO.Core;
-using UnityEngine;
 
 namespace Welvavia.REPO.Core;
 

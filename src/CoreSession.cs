@@ -1,16 +1,7 @@
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using ExitGames.Client.Photon;
-using HarmonyLib;
 using Photon.Pun;
-using System;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.SceneManagement;
-using UnityEngine.UI;
-using System.Runtime.CompilerServices;
-using Object = UnityEngine.Object;
 
 namespace Welvavia.REPO.Core;
 

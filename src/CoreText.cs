@@ -1,9 +1,5 @@
 using System;
 using System.Globalization;
-using BepInEx;
-using BepInEx.Configuration;
-using UnityEngine.Events;
-using UnityEngine.UI;
 
 namespace Welvavia.REPO.Core;
 

@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using BepInEx;
-using BepInEx.Configuration;
-using ExitGames.Client.Photon;
 namespace Welvavia.REPO.Core;
 
 /// <summary>

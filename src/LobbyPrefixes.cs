@@ -7,10 +7,8 @@ using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using HarmonyLib;
 using Photon.Pun;
-using Photon.Realtime;
 using TMPro;
 using UnityEngine;
-using UnityEngine.UI;
 namespace Welvavia.REPO.Core;
 /// <summary>
 /// Small status label attached beside a lobby list row; it is created hidden and positioned on each

@@ -1,12 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx;
-using BepInEx.Configuration;
-using HarmonyLib;
-using Welvavia.Security;
-using Photon.Pun;
-using Photon.Realtime;
 using UnityEngine;
 
 namespace Welvavia.REPO.Core
