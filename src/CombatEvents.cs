@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using Photon.Pun;
 using Photon.Realtime;
 using ExitGames.Client.Photon;
@@ -21,7 +22,7 @@ namespace Welvavia.REPO.Core
         /// NoInlining keeps this frame real, so Assembly.GetCallingAssembly names the addon that
         /// called Subscribe and not a method it was inlined into.
         /// </summary>
-        [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static IDisposable Subscribe(AddonHandle owner, Action<CombatEvent> handler)
         {
             CoreServices.Validate(owner, Assembly.GetCallingAssembly());
@@ -38,7 +39,7 @@ namespace Welvavia.REPO.Core
             return listener;
         }
 
-        [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static void PublishBounty(AddonHandle owner, CombatEvent death, int dollars)
         {
             CoreServices.Validate(owner, Assembly.GetCallingAssembly());

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using BepInEx.Configuration;
 using UnityEngine;
 
@@ -47,7 +48,7 @@ namespace Welvavia.REPO.Core
         /// NoInlining keeps GetCallingAssembly pointing at the registering addon, which the
         /// signature and ownership checks rely on.
         /// </summary>
-        [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static AddonHandle Register(AddonDefinition definition)
         {
             Runtime.AssertMainThread();

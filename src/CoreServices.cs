@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 
 namespace Welvavia.REPO.Core;
 
@@ -52,7 +53,7 @@ public static class CoreServices
     /// NoInlining keeps GetCallingAssembly pointing at the addon. If inlined, it would report the
     /// caller's caller.
     /// </summary>
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static void RegisterOffsets(AddonHandle owner, Func<OffsetRequest, OffsetResult> provider)
     {
         var caller = Assembly.GetCallingAssembly(); Validate(owner, caller);
@@ -85,10 +86,10 @@ public static class CoreServices
             return new OffsetResult(false, false, 0);
         }
     }
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static void RegisterLobbyPrefix(AddonHandle owner, string defaultText)
     { Validate(owner, Assembly.GetCallingAssembly()); Prefixes[owner.Id] = PrefixText.Clean(defaultText); }
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static void RegisterUpgradeHistory(AddonHandle owner, Func<string, UpgradeHistorySnapshot> reader)
     {
         var caller = Assembly.GetCallingAssembly(); Validate(owner, caller);

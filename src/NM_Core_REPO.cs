@@ -7,7 +7,7 @@ namespace Welvavia.REPO.Core
 {
  public sealed class AddonDefinition
  {
-  readonly string name; readonly string description; System.Func<string> nameProvider,descriptionProvider;
+  readonly string name; readonly string description; Func<string> nameProvider,descriptionProvider;
   internal System.Reflection.Assembly VerifiedOwner;
   public string Id{get;} public string Name=>Display(nameProvider,name,60); public string Version{get;}
   public string Description=>Display(descriptionProvider,description,400);
